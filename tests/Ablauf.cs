@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Drives App as a user does: starts it on a data folder in a temporary directory, calls the
+/// handlers its buttons call and answers each modal dialog from a timer.
+/// </summary>
+static class Ablauf {
+    public static readonly string Heim = Path.Combine(Path.GetTempPath(), "schluessel-test-" + Guid.NewGuid().ToString("N"));
+    const BindingFlags Alle = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    static Ablauf() {
+        foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME" }) Environment.SetEnvironmentVariable(v, Path.Combine(Heim, v));
+    }
+    public static string Profil(string datei) { return Path.Combine(Path.GetDirectoryName((string)typeof(App).GetField("config", Alle).GetValue(null)), datei); }
+    public static string NeuerOrdner() { string o = Path.Combine(Heim, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(o); return o; }
+
+    /// <summary>
+    /// Starts App as Main does, with a stored user name and a stored data folder (an empty database
+    /// is created there when it has none).
+    /// </summary>
+    public static App Starten(string ordner = null) {
+        ordner = ordner ?? NeuerOrdner();
+        if (!File.Exists(new Speicher(ordner).Datei)) new Speicher(ordner).Anlegen();
+        Directory.CreateDirectory(Path.GetDirectoryName(Profil("x")));
+        File.WriteAllText(Profil("Benutzer.txt"), "Prüferin"); File.WriteAllText(Profil("Ordner.txt"), ordner);
+        var app = (App)Activator.CreateInstance(typeof(App), true);
+        app.Show(); Warten(() => Lesen<Bestand>(app, "daten") != null);
+        return app;
+    }
+    public static void Warten(Func<bool> bis, int ms = 10000) {
+        var ende = DateTime.Now.AddMilliseconds(ms);
+        while (!bis()) { Application.DoEvents(); System.Threading.Thread.Sleep(10); if (DateTime.Now > ende) throw new TimeoutException(); }
+    }
+    public static T Lesen<T>(object o, string feld) { return (T)o.GetType().GetField(feld, Alle).GetValue(o); }
+    public static object Rufen(object o, string methode, params object[] werte) { return o.GetType().GetMethod(methode, Alle).Invoke(o, werte); }
+
+    /// <summary>
+    /// Runs the handler while a timer applies one step to each dialog that opens, in order. Each
+    /// step is posted, so a step that opens another dialog does not block the timer.
+    /// </summary>
+    public static void Antworten(Action handler, params Action<Form>[] schritte) {
+        var offen = new Queue<Action<Form>>(schritte); var erledigt = new HashSet<Form>(); Exception fehler = null; var ende = DateTime.Now.AddSeconds(40);
+        using (var timer = new Timer { Interval = 60 }) {
+            timer.Tick += (o, e) => {
+                // A dialog left open would block the test run, so after the deadline every one closes.
+                if (DateTime.Now > ende) { fehler = fehler ?? new TimeoutException(); foreach (Form x in Application.OpenForms.Cast<Form>().Where(x => !(x is App)).ToList()) x.Close(); return; }
+                Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => !(x is App) && x.Visible && !erledigt.Contains(x));
+                if (f == null || offen.Count == 0) return;
+                erledigt.Add(f); var schritt = offen.Dequeue();
+                f.BeginInvoke(new Action(() => { try { schritt(f); } catch (Exception x) { fehler = fehler ?? x; f.Close(); } }));
+            };
+            timer.Start(); handler(); timer.Stop();
+        }
+        if (fehler != null) throw new Exception("Schritt fehlgeschlagen", fehler);
+        Assert.True(offen.Count == 0, offen.Count + " Dialoge sind nicht erschienen");
+    }
+    public static IEnumerable<Control> Alles(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (Control n in Alles(k)) yield return n; } }
+    public static void Dump(Form f) { foreach (var c in Alles(f)) Console.WriteLine(f.GetType().Name + " | " + c.GetType().Name + " | " + c.Name + " | " + c.Text); }
+}
