@@ -63,5 +63,28 @@ static class Ablauf {
         Assert.True(offen.Count == 0, offen.Count + " Dialoge sind nicht erschienen");
     }
     public static IEnumerable<Control> Alles(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (Control n in Alles(k)) yield return n; } }
-    public static void Dump(Form f) { foreach (var c in Alles(f)) Console.WriteLine(f.GetType().Name + " | " + c.GetType().Name + " | " + c.Name + " | " + c.Text); }
+    public static Button Knopf(Control c, string text) { return Alles(c).OfType<Button>().First(b => b.Text.StartsWith(text)); }
+    public static void Klicken(Control c, string text) { Knopf(c, text).PerformClick(); }
+    /// <summary>
+    /// The text box that follows the caption, as Dialog.Feld and DatumFeld place them.
+    /// </summary>
+    public static TextBox Feld(Control c, string beschriftung) { return Alles(c).SkipWhile(x => !(x is Label && x.Text.StartsWith(beschriftung))).OfType<TextBox>().First(); }
+    public static string Texte(Control c) { return string.Join("\n", Alles(c).Select(x => x.Text)); }
+
+    /// <summary>
+    /// A data folder with cabinet «Flur»: back wall with 4 hooks in 2 columns, door 1 with 2 hooks
+    /// of 2 places; key A1 on the back wall hook 1, key B2 on door 1 hook 1, out to Müller for ten days.
+    /// </summary>
+    public static string Beispiel() {
+        string ordner = NeuerOrdner(); var db = new Speicher(ordner);
+        db.Anlegen(); db.Aendern(1, b => {
+            var k = new Kasten { Name = "Flur" }; b.Kaesten.Add(k);
+            k.Flaechen.Add(new Flaeche { Haken = 4, Spalten = 2 }); k.Flaechen.Add(new Flaeche { Haken = 2, Spalten = 1, Standard = 2 });
+            k.Schluessel.Add(new Schluessel { Nummer = "A1", Adresse = "Hauptstrasse 1", Beschreibung = "Keller", Wand = 0, Platz = 1 });
+            var s = new Schluessel { Nummer = "B2", Adresse = "Bahnhofweg 2", Wand = 1, Platz = 1 }; k.Schluessel.Add(s);
+            s.Buchen(k, "Müller", Ausgabe.Tag(DateTime.Today.AddDays(-10)), "");
+        });
+        return ordner;
+    }
+    public static Bestand Stand(App app) { return Lesen<Speicher>(app, "db").Laden(); }
 }
