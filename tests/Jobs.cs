@@ -134,4 +134,36 @@ public class Jobs {
         Assert.Equal(System.Drawing.Color.DarkRed, Lesen<Label>(app, "status").ForeColor); Assert.Equal("Eingang", Lesen<Label>(app, "titel").Text);
         app.Close(); andere.Close();
     }
+
+    static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick(); }
+
+    [Fact] public void GruppeMitPlanDokumentenUndSchluesseln() {
+        string ordner = Beispiel(), plan = Path.Combine(NeuerOrdner(), "Plan.pdf"), dok = Path.Combine(Path.GetDirectoryName(plan), "Liste.txt");
+        File.WriteAllText(plan, "Plan"); File.WriteAllText(dok, "Liste"); var app = Starten(ordner);
+        Action<Form> bearbeiten = f => { Feld(f, "Gruppenname").Text = "Nord"; Klicken(f, "Schliessplan auswählen"); Klicken(f, "+  Dokumente hinzufügen"); Alles(f).OfType<CheckedListBox>().Single().SetItemChecked(0, true); Klicken(f, "Speichern"); };
+        Antworten(() => Rufen(app, "GruppenDialog"), f => Klicken(f, "+  Gruppe anlegen"), bearbeiten, f => Datei(f, plan), f => Datei(f, dok),
+            f => Klicken(f, "Nord"), bearbeiten, f => Datei(f, plan), f => Datei(f, dok), f => Klicken(f, "Schliessen"));
+        Bestand b = Stand(app); Gruppe g = b.Gruppen.Single(); var db = Lesen<Speicher>(app, "db");
+        // The second save copied the same files again: earlier copies stay, the new ones are numbered.
+        Assert.Equal("Plan (2).pdf", g.Plan); Assert.True(File.Exists(Path.Combine(db.PlanOrdner(g), "Plan.pdf")));
+        Assert.Equal(new[] { "Liste (2).txt", "Liste.txt" }, db.Dokumente(g).Select(Path.GetFileName)); Assert.Equal(new[] { g.Id }, b.Kaesten[0].Schluessel[0].Gruppen);
+        // The group overview lists the group's keys; «Dokumente» shows its files.
+        Rufen(app, "AnsichtGruppe", "");
+        var zeile = Alles(app).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single();
+        Assert.Equal(new object[] { "A1", "Rückwand", "Im Kasten", "Ausgabe" }, new[] { zeile.Cells["Nummer"].Value, zeile.Cells["Flaeche"].Value, zeile.Cells["Status"].Value, zeile.Cells["Aktion"].Value });
+        Antworten(() => Klicken(app, "Dokumente"), f => { Assert.Contains("2 Dokumente\nListe (2).txt\nListe.txt", Texte(f)); Klicken(f, "Schliessen"); });
+        Lesen<TextBox>(app, "suche").Text = "Bahnhof"; Assert.Contains("Keine passenden Schlüssel", Texte(Lesen<Panel>(app, "plan"))); app.Close();
+    }
+
+    [Fact] public void HistorieUndKastenverlaufMitArchiv() {
+        var app = Starten(Beispiel()); Kasten k = Lesen<Bestand>(app, "daten").Kaesten[0];
+        Antworten(() => Rufen(app, "SchluesselDialog", k, k.Schluessel[1], 1, 1), f => { Klicken(f, "Historie anzeigen"); Klicken(f, "Abbrechen"); },
+            f => { Assert.Contains("Prüferin   Ausgabe an Müller", Alles(f).OfType<TextBox>().Single().Text); Klicken(f, "Schliessen"); });
+        Rufen(app, "Speichern", (Action<Bestand>)(b => b.Kaesten[0].Entfernen(0)));
+        Antworten(() => Klicken(app, "Verlauf"), f => {
+            var auswahl = Alles(f).OfType<ComboBox>().Single(); var text = Alles(f).OfType<TextBox>().Single();
+            Assert.Equal(2, text.Lines.Length); Assert.StartsWith("Archiv · Schlüssel A1 · entfernt", (string)auswahl.Items[1]);
+            auswahl.SelectedIndex = 1; Assert.EndsWith("Schlüssel entfernt", text.Text.Trim()); Klicken(f, "Schliessen"); });
+        app.Close();
+    }
 }
