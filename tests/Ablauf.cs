@@ -50,12 +50,13 @@ static class Ablauf {
         var offen = new Queue<Action<Form>>(schritte); var erledigt = new HashSet<Form>(); Exception fehler = null; var ende = DateTime.Now.AddSeconds(40);
         using (var timer = new Timer { Interval = 60 }) {
             timer.Tick += (o, e) => {
-                // A dialog left open would block the test run, so after the deadline every one closes.
-                if (DateTime.Now > ende) { fehler = fehler ?? new TimeoutException(); foreach (Form x in Application.OpenForms.Cast<Form>().Where(x => !(x is App)).ToList()) x.Close(); return; }
+                // A dialog left open would block the test run, so after the deadline every one closes, a
+                // question with yes.
+                if (DateTime.Now > ende) { fehler = fehler ?? new TimeoutException(); foreach (Form x in Application.OpenForms.Cast<Form>().Where(x => !(x is App)).ToList()) x.DialogResult = DialogResult.Yes; return; }
                 Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => !(x is App) && x.Visible && !erledigt.Contains(x));
                 if (f == null || offen.Count == 0) return;
                 erledigt.Add(f); var schritt = offen.Dequeue();
-                f.BeginInvoke(new Action(() => { try { schritt(f); } catch (Exception x) { fehler = fehler ?? x; f.Close(); } }));
+                f.BeginInvoke(new Action(() => { try { schritt(f); } catch (Exception x) { fehler = fehler ?? x; ende = DateTime.Now; } }));
             };
             timer.Start(); handler(); timer.Stop();
         }
