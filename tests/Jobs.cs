@@ -13,7 +13,7 @@ public class Jobs {
         File.Delete(Profil("Benutzer.txt")); File.Delete(Profil("Ordner.txt")); Benutzer.Name = Environment.UserName;
         var app = (App)Activator.CreateInstance(typeof(App), true); string ordner = NeuerOrdner();
         // «Später» keeps the Windows name; the folder dialog is then cancelled.
-        Antworten(() => { app.Show(); Warten(() => Application.OpenForms.Count == 1 && Lesen<Label>(app, "titel").Text != ""); },
+        Antworten(() => { app.Show(); Warten(() => Lesen<Label>(app, "titel").Text != ""); },
             f => Klicken(f, "Später"), f => Klicken(f, "Cancel"));
         Assert.Equal(Environment.UserName, Benutzer.Name); Assert.Equal("Datenordner wählen", Lesen<Label>(app, "titel").Text);
         Antworten(() => Rufen(app, "Verbinden", ordner, true), f => f.DialogResult = DialogResult.Yes);
@@ -31,7 +31,10 @@ public class Jobs {
         Assert.Equal("Flur", Lesen<Label>(app, "titel").Text);
         // Declining the new database keeps the open folder.
         Antworten(() => Rufen(app, "Verbinden", leer, true), f => f.DialogResult = DialogResult.No);
-        Assert.False(File.Exists(Path.Combine(leer, "Bestand.xml"))); Assert.Equal("Flur", Lesen<Label>(app, "titel").Text); app.Close();
+        Assert.False(File.Exists(Path.Combine(leer, "Bestand.xml"))); Assert.Equal("Flur", Lesen<Label>(app, "titel").Text);
+        // A stored folder whose file has gone is an error, not a new database.
+        Assert.IsType<FileNotFoundException>(Assert.Throws<System.Reflection.TargetInvocationException>(() => Rufen(app, "Verbinden", leer, false)).InnerException);
+        Assert.False(File.Exists(Path.Combine(leer, "Bestand.xml"))); app.Close();
     }
 
     [Fact] public void KastenAnlegenUndEinrichtenBehaeltGrenzenUndSchluessel() {

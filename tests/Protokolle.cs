@@ -14,11 +14,11 @@ using static Ablauf;
 /// Reports, tablet pairing and signed protocols, through App with the tablet stand-in on 127.0.0.1.
 /// </summary>
 public class Protokolle {
-    static string Text(string pdf) {
+    public static string Text(string pdf) {
         var p = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
         string t = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return t;
     }
-    static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Save").PerformClick(); }
+    public static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Save").PerformClick(); }
     static readonly Action<Form> Ok = f => f.DialogResult = DialogResult.OK;
     static Action<Form> Pdf(Action<Form> danach = null) { return f => { Klicken(f, "PDF speichern"); (danach ?? (x => Klicken(x, "Schliessen")))(f); }; }
 
