@@ -70,6 +70,10 @@ static class Ablauf {
     /// The text box that follows the caption, as Dialog.Feld and DatumFeld place them.
     /// </summary>
     public static TextBox Feld(Control c, string beschriftung) { return Alles(c).SkipWhile(x => !(x is Label && x.Text.StartsWith(beschriftung))).OfType<TextBox>().First(); }
+    /// <summary>
+    /// Answers a file dialog: the path goes into the file name box, then Open or Save.
+    /// </summary>
+    public static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick(); }
     public static string Texte(Control c) { return string.Join("\n", Alles(c).Select(x => x.Text)); }
 
     /// <summary>

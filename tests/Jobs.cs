@@ -138,7 +138,6 @@ public class Jobs {
         app.Close(); andere.Close();
     }
 
-    static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick(); }
 
     [Fact] public void GruppeMitPlanDokumentenUndSchluesseln() {
         string ordner = Beispiel(), plan = Path.Combine(NeuerOrdner(), "Plan.pdf"), dok = Path.Combine(Path.GetDirectoryName(plan), "Liste.txt");

@@ -18,7 +18,6 @@ public class Protokolle {
         var p = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
         string t = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return t;
     }
-    public static void Datei(Form f, string pfad) { Alles(f).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = pfad; Alles(f).OfType<Button>().First(b => b.Text == "Save").PerformClick(); }
     static readonly Action<Form> Ok = f => f.DialogResult = DialogResult.OK;
     static Action<Form> Pdf(Action<Form> danach = null) { return f => { Klicken(f, "PDF speichern"); (danach ?? (x => Klicken(x, "Schliessen")))(f); }; }
 

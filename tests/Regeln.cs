@@ -81,7 +81,7 @@ public class Regeln {
         string ordner = Beispiel(); new Speicher(ordner).Aendern(2, b => { var k = b.Kaesten[0]; k.Schluessel[0].Buchen(k, "Zora", "02.01.2026", ""); });
         var app = Starten(ordner); Rufen(app, "Ansicht", true); string ziel = NeuerOrdner();
         var grid = Alles(app).OfType<System.Windows.Forms.DataGridView>().Single(); grid.Sort(grid.Columns["Person"], System.ComponentModel.ListSortDirection.Ascending);
-        Antworten(() => Klicken(app, "PDF speichern"), f => Protokolle.Datei(f, Path.Combine(ziel, "liste.pdf")), f => f.DialogResult = System.Windows.Forms.DialogResult.OK);
+        Antworten(() => Klicken(app, "PDF speichern"), f => Datei(f, Path.Combine(ziel, "liste.pdf")), f => f.DialogResult = System.Windows.Forms.DialogResult.OK);
         Assert.Matches("(?s)Müller.*Zora", Protokolle.Text(Path.Combine(ziel, "liste.pdf"))); app.Close();
     }
 }
