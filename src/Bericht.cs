@@ -31,7 +31,7 @@ class Bericht {
 
     Bericht(string titel, string name, DateTime tag) {
         Neu(0, titel);
-        Dateiname = string.Concat((name + " " + tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".pdf").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        Dateiname = Speicher.Sauber(name + " " + tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".pdf");
     }
 
     void Neu(int art, params string[] text) { inhalt.Add(new Zeile { Art = art, Text = text }); }

@@ -78,7 +78,7 @@ class Speicher {
     /// The group's folder when gruppe is a group id, else a folder for the cabinet.
     /// </summary>
     public string Zielordner(string kasten, Schluessel s, string gruppe) {
-        if (gruppe == "") return Path.Combine(ordner, "Kaesten", string.Concat(kasten.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim());
+        if (gruppe == "") return Path.Combine(ordner, "Kaesten", Sauber(kasten).Trim());
         var g = new Gruppe { Id = gruppe }; g.Ablage(); return PlanOrdner(g);
     }
 
@@ -107,6 +107,11 @@ class Speicher {
     /// copies stay.
     /// </summary>
     static string Kopieren(string quelle, string ziel) { string pfad = Frei(ziel, Path.GetFileName(quelle)); File.Copy(quelle, pfad); return pfad; }
+
+    /// <summary>
+    /// The name with every character that a file name may not hold replaced by "_".
+    /// </summary>
+    public static string Sauber(string name) { return string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)); }
 
     /// <summary>
     /// A path in the folder that does not exist yet: "Plan.pdf", then "Plan (2).pdf" and so on.
