@@ -928,13 +928,15 @@ class App : Fenster {
             ComboBox ort = new ComboBox { Width = 434, DropDownStyle = ComboBoxStyle.DropDownList }; d.Inhalt.Controls.Add(ort);
             for (int i = 0; i < k.Flaechen.Count; i++) {
                 for (int j = 1; j <= k.Flaechen[i].Haken; j++) {
-                    // Only hooks with spare capacity are offered. The key itself is not counted,
-                    // so its current hook remains selectable.
-                    if (k.Schluessel.Count(x => x != s && x.Wand == i && x.Platz == j) >= k.Flaechen[i].Limit(j)) continue;
+                    // Only hooks with spare capacity are offered. The key's own hook is always
+                    // offered, even when it holds more keys than its limit.
+                    if ((s == null || i != w || j != p) && k.Schluessel.Count(x => x != s && x.Wand == i && x.Platz == j) >= k.Flaechen[i].Limit(j)) continue;
                     int idx = ort.Items.Add(new Ort { W = i, P = j });
                     if (i == w && j == p) ort.SelectedIndex = idx;
                 }
             }
+            // A key whose hook no longer exists keeps that place until it is moved.
+            if (s != null && ort.SelectedIndex < 0) ort.SelectedIndex = ort.Items.Add(new Ort { W = w, P = p });
             d.Info("Gruppen auswählen (Verwaltung links im Hauptfenster)", 35);
             CheckedListBox gruppen = new CheckedListBox { Width = 434, Height = 94, CheckOnClick = true }; d.Inhalt.Controls.Add(gruppen);
             foreach (Gruppe g in daten.Gruppen.OrderBy(g => g.Name)) gruppen.Items.Add(g, s != null && s.Gruppen.Contains(g.Id));

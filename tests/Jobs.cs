@@ -84,9 +84,11 @@ public class Jobs {
             f => { Feld(f, "Schlüsselnummer").Text = "C3"; Feld(f, "Adresse").Text = "Seeweg 3"; Klicken(f, "Daten speichern"); }, f => Klicken(f, "Schliessen"));
         Schluessel c3 = Stand(app).Kaesten[0].Schluessel[2];
         Assert.Equal(new object[] { "C3", "Seeweg 3", 0, 2 }, new object[] { c3.Nummer, c3.Adresse, c3.Wand, c3.Platz });
+        // Hook 2 over-full (A1 and C3, limit 1): C3 keeps its own place when edited.
+        Rufen(app, "Speichern", (Action<Bestand>)(b => { b.Kaesten[0].Schluessel[0].Platz = 2; b.Kaesten[0].Flaechen[0].SetLimit(2, 1); }));
         Antworten(() => Rufen(app, "SchluesselDialog", Lesen<Bestand>(app, "daten").Kaesten[0], Lesen<Bestand>(app, "daten").Kaesten[0].Schluessel[2], 0, 2),
             f => { Feld(f, "Schlüsselnummer").Text = "C4"; Klicken(f, "Daten speichern"); });
-        Assert.Contains("Neue Schlüsselnummer C4", Stand(app).Kaesten[0].Schluessel[2].Historie.Last());
+        Assert.Contains("Neue Schlüsselnummer C4", Stand(app).Kaesten[0].Schluessel[2].Historie.Last()); Assert.Equal(2, Stand(app).Kaesten[0].Schluessel[2].Platz);
         Antworten(() => Rufen(app, "SchluesselDialog", Lesen<Bestand>(app, "daten").Kaesten[0], Lesen<Bestand>(app, "daten").Kaesten[0].Schluessel[2], 0, 2),
             f => Klicken(f, "Entfernen"), f => f.DialogResult = DialogResult.Yes);
         Kasten k = Stand(app).Kaesten[0];
