@@ -89,6 +89,11 @@ public class Jobs {
         Antworten(() => Rufen(app, "SchluesselDialog", Lesen<Bestand>(app, "daten").Kaesten[0], Lesen<Bestand>(app, "daten").Kaesten[0].Schluessel[2], 0, 2),
             f => { Feld(f, "Schlüsselnummer").Text = "C4"; Klicken(f, "Daten speichern"); });
         Assert.Contains("Neue Schlüsselnummer C4", Stand(app).Kaesten[0].Schluessel[2].Historie.Last()); Assert.Equal(2, Stand(app).Kaesten[0].Schluessel[2].Platz);
+        // A hook beyond the surface's hook count stays C4's place as well.
+        Rufen(app, "Speichern", (Action<Bestand>)(b => b.Kaesten[0].Schluessel[2].Platz = 99));
+        Antworten(() => Rufen(app, "SchluesselDialog", Lesen<Bestand>(app, "daten").Kaesten[0], Lesen<Bestand>(app, "daten").Kaesten[0].Schluessel[2], 0, 99),
+            f => { Feld(f, "Adresse").Text = "Seeweg 4"; Klicken(f, "Daten speichern"); });
+        Assert.Equal(new object[] { "Seeweg 4", 99 }, new object[] { Stand(app).Kaesten[0].Schluessel[2].Adresse, Stand(app).Kaesten[0].Schluessel[2].Platz });
         Antworten(() => Rufen(app, "SchluesselDialog", Lesen<Bestand>(app, "daten").Kaesten[0], Lesen<Bestand>(app, "daten").Kaesten[0].Schluessel[2], 0, 2),
             f => Klicken(f, "Entfernen"), f => f.DialogResult = DialogResult.Yes);
         Kasten k = Stand(app).Kaesten[0];
