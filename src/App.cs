@@ -9,11 +9,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Text;
-using System.Security.AccessControl;
-using System.Security.Principal;
 
 /// <summary>
 /// Main window. db is the open data folder, daten the Bestand last loaded from it, and index the
@@ -540,7 +537,7 @@ class App : Fenster {
                 fenster.AcceptButton = ok; fenster.CancelButton = abbrechen;
                 // The result is written as dd.MM.yyyy with the invariant culture, independent of
                 // the PC's regional settings.
-                if (fenster.ShowDialog(d) == DialogResult.OK) feld.Text = kal.SelectionStart.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                if (fenster.ShowDialog(d) == DialogResult.OK) feld.Text = kal.SelectionStart.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
         }));
         d.Inhalt.Controls.Add(zeile); return feld;
@@ -1021,7 +1018,7 @@ class App : Fenster {
                     // this protocol belongs to.
                     string[] v = Verbindung(); Speicher speicher = db;
                     dienst = new TabletDienst(IPAddress.Parse(v[0]), v[1], bericht.Inhalt(), pdf => speicher.Ablegen(k.Name, s, bericht.Dateiname, pdf, gruppe));
-                    Action status = () => info.Text = "Tablet · " + v[0] + "   |   TCP " + 47831 + "\n" + dienst.Meldung;
+                    Action status = () => info.Text = "Tablet · " + v[0] + "   |   TCP " + TabletPort.Port + "\n" + dienst.Meldung;
                     status(); timer.Tick += (z, x) => status(); timer.Start();
                     // Closing before a confirmed receipt needs confirmation. The booking itself is
                     // unaffected.
