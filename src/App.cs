@@ -137,8 +137,7 @@ class App : Fenster {
     }
 
     void Ordner() {
-        var d = new FolderBrowserDialog { Description = "Gemeinsamen Ordner auf dem Netzlaufwerk wählen. Zum Testen ist auch ein lokaler Ordner möglich." };
-        using (d) if (d.ShowDialog(this) == DialogResult.OK) try { Verbinden(d.SelectedPath, true); } catch (Exception x) { Fehler(x); }
+        using (var d = new FolderBrowserDialog { Description = "Gemeinsamen Ordner auf dem Netzlaufwerk wählen. Zum Testen ist auch ein lokaler Ordner möglich." }) if (d.ShowDialog(this) == DialogResult.OK) try { Verbinden(d.SelectedPath, true); } catch (Exception x) { Fehler(x); }
     }
 
     /// <summary>
@@ -254,10 +253,9 @@ class App : Fenster {
             {
                 string ziel = s.Nummer + " " + s.Adresse + " " + s.Kurztext() + " " + s.Person + " " + Gruppennamen(s) + " " + k.Name;
                 if (ziel.IndexOf(suchte, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
-                Kasten gefunden = k; Schluessel schluessel = s;
                 Button r = Knopf(k.Name + "   ·   " + Kasten.Titel(s.Wand) + " / " + s.Platz + "   ·   " + s.Nummer + "   ·   " + s.Adresse + "   ·   "
                     + (s.Unterwegs() ? s.Person : "Im Kasten") + (s.Kurztext() == "" ? "" : "   ·   " + s.Kurztext()), 650,
-                    () => SchluesselDialog(gefunden, schluessel, schluessel.Wand, schluessel.Platz));
+                    () => SchluesselDialog(k, s, s.Wand, s.Platz));
                 r.AutoEllipsis = true; r.Location = new Point(0, y); plan.Controls.Add(r); y += 44; anzahl++;
             }
             zahlen.Text = anzahl + " Treffer";
@@ -331,11 +329,10 @@ class App : Fenster {
         foreach (Gruppe g in gruppen) {
             // A single "&" would be read as a mnemonic marker, so it is doubled.
             var eintrag = new ToolStripMenuItem(g.Name.Replace("&", "&&")) { Checked = g.Id == auswahl.Id };
-            string id = g.Id;
             // Deferred with BeginInvoke because AnsichtGruppe rebuilds the menu row. That disposes
             // the button that owns this menu, and with it the menu whose item is still raising
             // Click.
-            eintrag.Click += (x, y) => BeginInvoke(new Action(() => AnsichtGruppe(id)));
+            eintrag.Click += (x, y) => BeginInvoke(new Action(() => AnsichtGruppe(g.Id)));
             gruppenMenue.Items.Add(eintrag);
         }
         Button gruppenAuswahl = null;
@@ -426,7 +423,7 @@ class App : Fenster {
         string[] spalten = { "Nummer", "Person", "Seit", "Tage", "Bis", "Kasten", "Platz", "Adresse" };
         string[] titeln = { "Nummer", "Empfänger", "Ausgeliehen seit", "Tage", "Rückgabe bis", "Kasten", "Haken", "Adresse" };
         int[] breiten = { 72, 100, 139, 58, 115, 114, 103, 110 };
-        for (int i = 0; i < spalten.Length; i++) { var c = new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = titeln[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic }; grid.Columns.Add(c); }
+        for (int i = 0; i < spalten.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = titeln[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
         // With ValueType int the day column sorts numerically, so 10 comes after 9. Null values
         // display as a dash.
         DataGridViewColumn tage = grid.Columns["Tage"]; tage.ValueType = typeof(int); tage.DefaultCellStyle.NullValue = "–";
@@ -956,7 +953,7 @@ class App : Fenster {
     /// same Windows account can read it back. The content is the chosen local address and a key,
     /// separated by "|".
     /// </summary>
-    static string[] Verbindung() { byte[] geschuetzt = File.ReadAllBytes(TabletDatei); byte[] daten = ProtectedData.Unprotect(geschuetzt, null, DataProtectionScope.CurrentUser); return Encoding.UTF8.GetString(daten).Split('|'); }
+    static string[] Verbindung() { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(TabletDatei), null, DataProtectionScope.CurrentUser)).Split('|'); }
     void TabletEinrichten() {
         try {
             using (var d = new Dialog("Tablet verbinden", 665)) using (var timer = new System.Windows.Forms.Timer { Interval = 220 }) {
