@@ -242,17 +242,17 @@ class App : Fenster {
             zahlen.Text = "Verwende dazu die Schaltfläche links.";
             return;
         }
-        string suchte = suche.Text.Trim();
+        string begriff = suche.Text.Trim();
         int y = 0;
         // A search spans every cabinet and matches number, address, text, person, group names and
         // cabinet name, ignoring case. Hits are stacked by hand at 44-pixel steps.
-        if (suchte != "") {
+        if (begriff != "") {
             titel.Text = "Suche in allen Kästen";
             int anzahl = 0;
             foreach (Kasten k in daten.Kaesten) foreach (Schluessel s in k.Schluessel)
             {
                 string ziel = s.Nummer + " " + s.Adresse + " " + s.Kurztext() + " " + s.Person + " " + Gruppennamen(s) + " " + k.Name;
-                if (ziel.IndexOf(suchte, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
+                if (ziel.IndexOf(begriff, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
                 Button r = Knopf(k.Name + "   ·   " + Kasten.Titel(s.Wand) + " / " + s.Platz + "   ·   " + s.Nummer + "   ·   " + s.Adresse + "   ·   "
                     + (s.Unterwegs() ? s.Person : "Im Kasten") + (s.Kurztext() == "" ? "" : "   ·   " + s.Kurztext()), 650,
                     () => SchluesselDialog(k, s, s.Wand, s.Platz));
@@ -349,9 +349,9 @@ class App : Fenster {
         if (q != "") menue.Controls.Add(Knopf("Filter löschen", 118, suche.Clear));
         var grid = Tabelle();
         string[] spalten = { "Nummer", "Kasten", "Flaeche", "Haken", "Status", "Person", "Adresse" };
-        string[] titeln = { "Nummer", "Kasten", "Tür / Rückwand", "Haken", "Status", "Ausgegeben an", "Adresse" };
+        string[] ueberschriften = { "Nummer", "Kasten", "Tür / Rückwand", "Haken", "Status", "Ausgegeben an", "Adresse" };
         int[] breiten = { 80, 132, 126, 66, 130, 142, 155 };
-        for (int i = 0; i < spalten.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = titeln[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
+        for (int i = 0; i < spalten.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = ueberschriften[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
         // ValueType int makes the hook column sort numerically rather than as text.
         grid.Columns["Haken"].ValueType = typeof(int);
         grid.Columns.Add(new DataGridViewButtonColumn { Name = "Aktion", HeaderText = "", MinimumWidth = 99, FillWeight = 99, FlatStyle = FlatStyle.Flat });
@@ -421,9 +421,9 @@ class App : Fenster {
         menue.Controls.Add(Textfeld("Gelb ab Tag " + daten.GelbAb + "    ·    Rot ab Tag " + daten.RotAb, 240, 36, 9));
         var grid = Tabelle();
         string[] spalten = { "Nummer", "Person", "Seit", "Tage", "Bis", "Kasten", "Platz", "Adresse" };
-        string[] titeln = { "Nummer", "Empfänger", "Ausgeliehen seit", "Tage", "Rückgabe bis", "Kasten", "Haken", "Adresse" };
+        string[] ueberschriften = { "Nummer", "Empfänger", "Ausgeliehen seit", "Tage", "Rückgabe bis", "Kasten", "Haken", "Adresse" };
         int[] breiten = { 72, 100, 139, 58, 115, 114, 103, 110 };
-        for (int i = 0; i < spalten.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = titeln[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
+        for (int i = 0; i < spalten.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = spalten[i], HeaderText = ueberschriften[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
         // With ValueType int the day column sorts numerically, so 10 comes after 9. Null values
         // display as a dash.
         DataGridViewColumn tage = grid.Columns["Tage"]; tage.ValueType = typeof(int); tage.DefaultCellStyle.NullValue = "–";
@@ -505,11 +505,11 @@ class App : Fenster {
         if (schrank == null) return;
         // The scrollbar width is subtracted even while it is hidden, so the scale does not jump
         // when the scrollbar appears.
-        int auswahl = Math.Max(1, plan.ClientSize.Width - (plan.VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth));
-        schrank.Skalieren(auswahl, zoom);
+        int breite = Math.Max(1, plan.ClientSize.Width - (plan.VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth));
+        schrank.Skalieren(breite, zoom);
         // Centres the cabinet when it is narrower than the panel. AutoScrollPosition is negative,
         // so adding it keeps the content in place while scrolled.
-        schrank.Location = new Point(Math.Max(0, (auswahl - schrank.Width) / 2) + plan.AutoScrollPosition.X, plan.AutoScrollPosition.Y);
+        schrank.Location = new Point(Math.Max(0, (breite - schrank.Width) / 2) + plan.AutoScrollPosition.X, plan.AutoScrollPosition.Y);
     }
 
     /// <summary>
@@ -598,12 +598,12 @@ class App : Fenster {
         int ki = index;
         while (true) {
         Kasten k = daten.Kaesten[ki];
-        Flaeche f = k.Flaechen[w]; List<Schluessel> list = k.Schluessel.Where(s => s.Wand == w && s.Platz == p).ToList();
+        Flaeche f = k.Flaechen[w]; List<Schluessel> dran = k.Schluessel.Where(s => s.Wand == w && s.Platz == p).ToList();
         Schluessel ziel = null; bool bearbeiten = false, erneut = false;
         using (var d = new Dialog(k.Name + "   ·   " + Kasten.Titel(w), 555)) {
             d.Leiste.Controls[0].Text = "Schliessen";
             d.Inhalt.Controls.Add(Textfeld("Haken " + p.ToString("00"), 430, 42, 19));
-            d.Info(list.Count + " von " + f.Limit(p) + " Plätzen zugewiesen     ·     " + list.Count(s => s.Unterwegs()) + " ausgegeben", 30);
+            d.Info(dran.Count + " von " + f.Limit(p) + " Plätzen zugewiesen     ·     " + dran.Count(s => s.Unterwegs()) + " ausgegeben", 30);
             // Checked when this hook has no limit of its own.
             CheckBox standard = new CheckBox { Text = "Standard dieser Fläche verwenden (" + f.Standard + ")", Width = 438, Height = 30, Checked = !f.Limits.Any(l => l.Platz == p) };
             d.Inhalt.Controls.Add(standard);
@@ -625,9 +625,9 @@ class App : Fenster {
             d.Info("Schlüssel auswählen, um ihn auszugeben, zurückzunehmen oder zu bearbeiten.", 50);
             var neu = Knopf("+   Schlüssel hinzufügen", 430, () => { ziel = null; bearbeiten = true; d.Close(); }, true);
             // Adding is disabled once the hook holds as many keys as its limit.
-            neu.Enabled = list.Count < f.Limit(p); d.Inhalt.Controls.Add(neu);
+            neu.Enabled = dran.Count < f.Limit(p); d.Inhalt.Controls.Add(neu);
             if (!neu.Enabled) d.Info("Haken voll. Für weitere Schlüssel zuerst die Kapazität erhöhen.", 44);
-            foreach (Schluessel s in list) {
+            foreach (Schluessel s in dran) {
                 var knopf = Knopf(s.Nummer + "    ·    " + s.Adresse + "\n" + (s.Unterwegs() ? "Ausgegeben an " + s.Person : "Im Kasten") + (s.Kurztext() == "" ? "" : "\n" + s.Kurztext()), 430,
                     () => { ziel = s; bearbeiten = true; d.Close(); });
                 knopf.Height = 82; knopf.TextAlign = ContentAlignment.MiddleLeft; knopf.Padding = new Padding(10,0,0,0); knopf.AutoEllipsis=true; knopf.BackColor = s.Unterwegs() ? Warnfarben.Hintergrund(daten.Farbe(s, anzeigeTag)) : Color.FromArgb(207,239,229); d.Inhalt.Controls.Add(knopf);
@@ -811,7 +811,7 @@ class App : Fenster {
             }));
             d.Inhalt.Controls.Add(auswahl);
             d.Info("Zugehörige Schlüssel aus allen Kästen auswählen", 35);
-            CheckedListBox neueListe = new CheckedListBox { Width = 432, Height = 250, CheckOnClick = true, HorizontalScrollbar = true };
+            CheckedListBox schluesselListe = new CheckedListBox { Width = 432, Height = 250, CheckOnClick = true, HorizontalScrollbar = true };
             List<Tuple<int, int>> positionen = new List<Tuple<int, int>>();
             for (int ki = 0; ki < daten.Kaesten.Count; ki++) {
                 Kasten k = daten.Kaesten[ki];
@@ -819,10 +819,10 @@ class App : Fenster {
                     Schluessel s = k.Schluessel[si];
                     // The list item index maps to a cabinet and key position. Saving applies the
                     // ticks to the Bestand passed in by these positions.
-                    positionen.Add(Tuple.Create(ki, si)); neueListe.Items.Add(k.Name + "   ·   " + s.Nummer + "   ·   " + s.Adresse + "   " + s.Kurztext(), alt != null && s.Gruppen.Contains(alt.Id));
+                    positionen.Add(Tuple.Create(ki, si)); schluesselListe.Items.Add(k.Name + "   ·   " + s.Nummer + "   ·   " + s.Adresse + "   " + s.Kurztext(), alt != null && s.Gruppen.Contains(alt.Id));
                 }
             }
-            d.Inhalt.Controls.Add(neueListe);
+            d.Inhalt.Controls.Add(schluesselListe);
             d.Aktion("Speichern", () => Speichern(b => {
                 Gruppe g = alt == null ? new Gruppe() : b.Gruppen.Single(x => x.Id == alt.Id);
                 if (alt == null) b.Gruppen.Add(g);
@@ -832,7 +832,7 @@ class App : Fenster {
                     var position = positionen[i]; var ids = b.Kaesten[position.Item1].Schluessel[position.Item2].Gruppen;
                     // The id is removed first and added back only if ticked, so each key lists a
                     // group at most once.
-                    ids.RemoveAll(id => id == g.Id); if (neueListe.GetItemChecked(i)) ids.Add(g.Id);
+                    ids.RemoveAll(id => id == g.Id); if (schluesselListe.GetItemChecked(i)) ids.Add(g.Id);
                 }
                 b.Pruefen();
                 // Plan and document copies run inside the change, after Pruefen.
@@ -872,22 +872,22 @@ class App : Fenster {
             d.Info("Anzahl Türen", 30); NumericUpDown tueren = Zahl(neu ? 1 : bisher.Flaechen.Count - 1, 0, 20); d.Inhalt.Controls.Add(tueren);
             d.Info("Die letzte Spalte legt den Standard pro Haken fest. Individuelle Grenzen bleiben erhalten. Für leere Flächen 0 Haken wählen.", 65);
             var kopf = Zeile(440, 32); foreach (var b in new[] { "Fläche", "Haken", "Spalten", "Max. je Haken" }) kopf.Controls.Add(Textfeld(b, 105, 26, 10)); d.Inhalt.Controls.Add(kopf);
-            var h = new List<NumericUpDown>(); var sp = new List<NumericUpDown>(); var kap = new List<NumericUpDown>(); var rows = new List<Control>();
+            var haken = new List<NumericUpDown>(); var spalten = new List<NumericUpDown>(); var standard = new List<NumericUpDown>(); var zeilen = new List<Control>();
             for (int i = 0; i <= 20; i++) {
                 Flaeche f = i < bisher.Flaechen.Count ? bisher.Flaechen[i] : new Flaeche();
-                var row = Zeile(440, 36); row.Controls.Add(Textfeld(Kasten.Titel(i), 105, 28, 10));
-                h.Add(Zahl(f.Haken, 0, 500)); sp.Add(Zahl(f.Spalten, 1, 30)); row.Controls.Add(h[i]); row.Controls.Add(sp[i]);
-                kap.Add(Zahl(f.Standard, 1, 999)); row.Controls.Add(kap[i]);
-                rows.Add(row); row.Visible = i <= tueren.Value; d.Inhalt.Controls.Add(row);
+                var zeile = Zeile(440, 36); zeile.Controls.Add(Textfeld(Kasten.Titel(i), 105, 28, 10));
+                haken.Add(Zahl(f.Haken, 0, 500)); spalten.Add(Zahl(f.Spalten, 1, 30)); zeile.Controls.Add(haken[i]); zeile.Controls.Add(spalten[i]);
+                standard.Add(Zahl(f.Standard, 1, 999)); zeile.Controls.Add(standard[i]);
+                zeilen.Add(zeile); zeile.Visible = i <= tueren.Value; d.Inhalt.Controls.Add(zeile);
             }
-            tueren.ValueChanged += (o, e) => { for (int i = 0; i < rows.Count; i++) rows[i].Visible = i <= tueren.Value; };
+            tueren.ValueChanged += (o, e) => { for (int i = 0; i < zeilen.Count; i++) zeilen[i].Visible = i <= tueren.Value; };
             d.Aktion("Speichern", () => { Speichern(b => {
                 Kasten k = neu ? new Kasten() : b.Kaesten[index]; k.Name = name.Text.Trim();
                 Flaeche[] vorher = k.Flaechen.ToArray(); k.Flaechen.Clear();
                 // Existing surfaces are reused so their individual hook limits survive. Limits
                 // above the new hook count are dropped. Example: hooks reduced from 40 to 30
                 // removes limits for hooks 31 to 40.
-                for (int i = 0; i <= tueren.Value; i++) { var f = i < vorher.Length ? vorher[i] : new Flaeche(); f.Haken = (int)h[i].Value; f.Spalten = (int)sp[i].Value; f.Standard = (int)kap[i].Value; f.Limits.RemoveAll(l => l.Platz > f.Haken); k.Flaechen.Add(f); }
+                for (int i = 0; i <= tueren.Value; i++) { var f = i < vorher.Length ? vorher[i] : new Flaeche(); f.Haken = (int)haken[i].Value; f.Spalten = (int)spalten[i].Value; f.Standard = (int)standard[i].Value; f.Limits.RemoveAll(l => l.Platz > f.Haken); k.Flaechen.Add(f); }
                 if (neu) b.Kaesten.Add(k);
             }); if (neu) { suche.Clear(); liste.SelectedIndex = daten.Kaesten.Count - 1; } }, true);
             d.ShowDialog(this);
