@@ -175,7 +175,7 @@ public enum Warnung { Normal, Gelb, Rot }
 
 static class Warnfarben {
     public static Color Hintergrund(Warnung w) { return w == Warnung.Rot ? Color.FromArgb(250, 214, 210) : w == Warnung.Gelb ? Color.FromArgb(252, 238, 188) : Color.FromArgb(220, 233, 246); }
-    public static Color Text(Warnung w) { return w == Warnung.Rot ? Color.FromArgb(150, 28, 20) : w == Warnung.Gelb ? Color.FromArgb(112, 78, 0) : Color.FromArgb(22, 52, 82); }
+    public static Color Text(Warnung w) { return w == Warnung.Rot ? Color.FromArgb(150, 28, 20) : w == Warnung.Gelb ? Color.FromArgb(112, 78, 0) : Fenster.Blau; }
 }
 
 static class Ausgabe {
